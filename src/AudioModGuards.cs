@@ -101,15 +101,15 @@ namespace AmbientMuter
         }
 
         [HarmonyPrefix]
-        private static bool Prefix(FVRFireArmChamber __instance)
+        private static bool Prefix(FVRFireArmChamber __0)
         {
-            // Chambers that belong to a firearm always run the postfix; only loose chambers are
-            // filtered.
-            if (__instance == null || __instance.Firearm != null) return true;
+            // The target is static, so the chamber is its first argument. Chambers that belong to a
+            // firearm always run the postfix; only loose chambers are filtered.
+            if (__0 == null || __0.Firearm != null) return true;
             if (_chamberTag == null) return true;
             // A loose chamber runs the postfix only when it carries that mod's chamber tag
             // component.
-            return __instance.GetComponent(_chamberTag) != null;
+            return __0.GetComponent(_chamberTag) != null;
         }
     }
 }

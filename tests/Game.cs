@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using AmbientMuter;
@@ -9,6 +10,7 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using Example;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -31,6 +33,10 @@ namespace AmbientMuter.Tests
         static Game()
         {
             ManualLogSource.LogEvent += Log.Enqueue;
+            // Other mods load beside the plug-in: MagBoop, Aiyke's and Sirdoggy's, and two that
+            // each scale a set pitch by the time scale.
+            typeof(MagBoop.MagTriggerScript).Assembly.GetTypes();
+            SlowPitch(2);
             Paths.ConfigPath = Path.Combine(Dir, "config");
             Chainloader.Start(Path.Combine(AppContext.BaseDirectory, "AmbientMuter.dll"));
             Plugin = (AmbientMuterPlugin)Chainloader.PluginInfos["h3vr.synelio.ambientmuter"].Instance;
@@ -65,6 +71,37 @@ namespace AmbientMuter.Tests
                 : Map.Build(map, Dir));
             Built.AddRange(objects.Values);
             return objects;
+        }
+
+        /// <summary>Puts this many foreign layers (0 to 2) on the pitch setter.</summary>
+        internal static void SlowPitch(int layers)
+        {
+            var setter = AccessTools.PropertySetter(typeof(AudioSource), "pitch");
+            var a = new Harmony("tests.slowmo.a");
+            var b = new Harmony("tests.slowmo.b");
+            a.Unpatch(setter, HarmonyPatchType.Prefix, a.Id);
+            b.Unpatch(setter, HarmonyPatchType.Prefix, b.Id);
+            if (layers > 0) a.Patch(setter, new HarmonyMethod(typeof(Game), nameof(LayerA)));
+            if (layers > 1) b.Patch(setter, new HarmonyMethod(typeof(Game), nameof(LayerB)));
+        }
+
+        private static void LayerA(ref float value) { value *= Time.timeScale; }
+        private static void LayerB(ref float value) { value *= Time.timeScale; }
+
+        /// <summary>Runs the example as a user would, in its own folder, and returns what it printed.</summary>
+        internal static string RunExample(string folder, string seconds, params string[] env)
+        {
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "example.dll"));
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "sample.map"));
+            start.ArgumentList.Add(seconds);
+            for (int i = 0; i < env.Length; i += 2) start.Environment[env[i]] = env[i + 1];
+            using (var p = Process.Start(start))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output;
+            }
         }
 
         internal static bool Logged(string text, int since = 0) { return Log.Skip(since).Any(l => l.Contains(text)); }

@@ -107,7 +107,7 @@ namespace UnityEngine
                 {
                     Array.Clear(block, 0, block.Length);
                     foreach (var s in Object.FindObjectsOfType<AudioSource>())
-                        if (s.isActiveAndEnabled && !s.mute && s.clip != null) Play(s, block, rate);
+                        if (s.isActiveAndEnabled && !s.mute && s.clip != null && s.clip.data != null) Play(s, block, rate);
                     var listener = Object.FindObjectsOfType<AudioListener>().FirstOrDefault(l => l.isActiveAndEnabled);
                     if (listener != null)
                     {
