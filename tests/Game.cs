@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
 using AmbientMuter;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -37,9 +39,83 @@ namespace AmbientMuter.Tests
             // each scale a set pitch by the time scale.
             typeof(MagBoop.MagTriggerScript).Assembly.GetTypes();
             SlowPitch(2);
+            // The engine's output and the Spotify stand-in's track and session volume.
+            Directory.CreateDirectory(Dir);
+            Env("UNITY_AUDIO_OUT", Path.Combine(Dir, "out.wav"));
+            Env("BGMCAP_VOLUME_FILE", SessionVolume);
+            Env("BGMCAP_TRACK", Path.Combine(Dir, "track.wav"));
+            // A saw from 0 to 0.5, ten times a second: its level and its speed both show.
+            WriteWav("track.wav", 2, 48000, i => 0.5f * (i % 4800) / 4800);
             Paths.ConfigPath = Path.Combine(Dir, "config");
             Chainloader.Start(Path.Combine(AppContext.BaseDirectory, "AmbientMuter.dll"));
             Plugin = (AmbientMuterPlugin)Chainloader.PluginInfos["h3vr.synelio.ambientmuter"].Instance;
+        }
+
+        internal static string SessionVolume { get { return Path.Combine(Dir, "session-volume"); } }
+        internal static string StateFile { get { return Path.Combine(Paths.ConfigPath, "h3vr.synelio.ambientmuter.spotify-volume"); } }
+        internal static Process Spotify;
+
+        [DllImport("libc.so.6", EntryPoint = "setenv")]
+        private static extern int SetEnv(string name, string value, int overwrite);
+
+        [DllImport("libc.so.6", EntryPoint = "kill")]
+        internal static extern int Signal(int pid, int signal);
+
+        /// <summary>Sets a variable for this process and for the native code in it.</summary>
+        private static void Env(string name, string value)
+        {
+            Environment.SetEnvironmentVariable(name, value);
+            SetEnv(name, value, 1);
+        }
+
+        /// <summary>Starts "Spotify": a copy of sleep named Spotify.exe, for the whole run.</summary>
+        internal static void StartSpotify()
+        {
+            if (Spotify != null) return;
+            string exe = Path.Combine(Dir, "Spotify.exe");
+            File.Copy(File.Exists("/bin/sleep") ? "/bin/sleep" : "/usr/bin/sleep", exe, true);
+            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Spotify = Process.Start(exe, "600");
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Spotify.Kill();
+        }
+
+        /// <summary>Writes a float WAV at 48000 Hz into the test folder.</summary>
+        internal static void WriteWav(string name, int channels, int frames, Func<int, float> sample)
+        {
+            using (var w = new BinaryWriter(File.Create(Path.Combine(Dir, name))))
+            {
+                int bytes = frames * channels * 4;
+                w.Write("RIFF".ToCharArray()); w.Write(36 + bytes); w.Write("WAVEfmt ".ToCharArray());
+                w.Write(16); w.Write((short)3); w.Write((short)channels); w.Write(48000); w.Write(48000 * channels * 4);
+                w.Write((short)(channels * 4)); w.Write((short)32); w.Write("data".ToCharArray()); w.Write(bytes);
+                for (int i = 0; i < frames * channels; i++) w.Write(sample(i / channels));
+            }
+        }
+
+        /// <summary>The left channel of the engine's output over its last seconds.</summary>
+        internal static float[] Output(double seconds)
+        {
+            if (!File.Exists(Path.Combine(Dir, "out.wav"))) return new float[1];
+            using (var f = new FileStream(Path.Combine(Dir, "out.wav"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                int frames = (int)Math.Min(seconds * 48000, (f.Length - 44) / 8);
+                var bytes = new byte[frames * 8];
+                f.Seek(-bytes.Length, SeekOrigin.End);
+                f.ReadExactly(bytes);
+                return Enumerable.Range(0, frames).Select(i => BitConverter.ToSingle(bytes, i * 8)).ToArray();
+            }
+        }
+
+        /// <summary>Runs frames in real time until the condition holds or the seconds run out.</summary>
+        internal static bool RunUntil(Func<bool> done, double seconds)
+        {
+            var clock = Stopwatch.StartNew();
+            do
+            {
+                EngineLoop.Frame(0.011f);
+                Thread.Sleep(11);
+            } while (!done() && clock.Elapsed.TotalSeconds < seconds);
+            return done();
         }
 
         internal static string ConfigFile { get { return Path.Combine(Paths.ConfigPath, "h3vr.synelio.ambientmuter.cfg"); } }
@@ -91,17 +167,24 @@ namespace AmbientMuter.Tests
         /// <summary>Runs the example as a user would, in its own folder, and returns what it printed.</summary>
         internal static string RunExample(string folder, string seconds, params string[] env)
         {
-            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "example.dll"));
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "sample.map"));
-            start.ArgumentList.Add(seconds);
-            for (int i = 0; i < env.Length; i += 2) start.Environment[env[i]] = env[i + 1];
-            using (var p = Process.Start(start))
+            using (var p = StartExample(folder, seconds, AppContext.BaseDirectory, env))
             {
                 string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
                 return output;
             }
+        }
+
+        /// <summary>Starts the example from the given build folder; it writes no sound file.</summary>
+        internal static Process StartExample(string folder, string seconds, string bin, params string[] env)
+        {
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true };
+            start.Environment["UNITY_AUDIO_OUT"] = "";
+            start.ArgumentList.Add(Path.Combine(bin, "example.dll"));
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "sample.map"));
+            start.ArgumentList.Add(seconds);
+            for (int i = 0; i < env.Length; i += 2) start.Environment[env[i]] = env[i + 1];
+            return Process.Start(start);
         }
 
         internal static bool Logged(string text, int since = 0) { return Log.Skip(since).Any(l => l.Contains(text)); }
