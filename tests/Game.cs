@@ -74,7 +74,6 @@ namespace AmbientMuter.Tests
             if (Spotify != null) return;
             string exe = Path.Combine(Dir, "Spotify.exe");
             File.Copy(File.Exists("/bin/sleep") ? "/bin/sleep" : "/usr/bin/sleep", exe, true);
-            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             Spotify = Process.Start(exe, "600");
             AppDomain.CurrentDomain.ProcessExit += (s, e) => Spotify.Kill();
         }

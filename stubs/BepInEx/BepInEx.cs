@@ -33,7 +33,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
         public string Location { get; internal set; }
     }
@@ -44,7 +43,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Instance = this, Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true, meta);
         }
@@ -60,8 +59,6 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static readonly Dictionary<string, PluginInfo> PluginInfos = new Dictionary<string, PluginInfo>();
-        public static GameObject ManagerObject { get; private set; }
-
         /// <summary>
         /// Adds each BaseUnityPlugin type with a [BepInPlugin] in the given assemblies to one
         /// manager object that is kept across scene loads.
@@ -69,8 +66,8 @@ namespace BepInEx.Bootstrap
         public static void Start(params string[] pluginPaths)
         {
             var log = new ManualLogSource("BepInEx");
-            ManagerObject = new GameObject("BepInEx_Manager");
-            UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
+            var manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
             Directory.CreateDirectory(Paths.ConfigPath);
             foreach (string path in pluginPaths)
                 foreach (var type in Assembly.LoadFrom(path).GetTypes())
@@ -78,7 +75,7 @@ namespace BepInEx.Bootstrap
                     var meta = type.GetCustomAttribute<BepInPlugin>();
                     if (meta == null || type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
                     log.LogInfo("Loading [" + meta.Name + " " + meta.Version + "]");
-                    PluginInfos[meta.GUID] = ((BaseUnityPlugin)ManagerObject.AddComponent(type)).Info;
+                    PluginInfos[meta.GUID] = ((BaseUnityPlugin)manager.AddComponent(type)).Info;
                 }
             log.LogInfo("Chainloader startup complete");
         }
