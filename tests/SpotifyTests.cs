@@ -228,7 +228,7 @@ namespace AmbientMuter.Tests
 
             using (var game = Game.StartExample(folder, "30", AppContext.BaseDirectory, "BGMCAP_VOLUME_FILE", volume))
             {
-                Assert.True(SpinWaitFor(() => File.ReadAllText(volume).Trim() == "0.0001"));
+                Assert.True(Game.RunUntil(() => File.ReadAllText(volume).Trim() == "0.0001", 8));
                 game.Kill();
                 game.WaitForExit();
             }
@@ -237,11 +237,6 @@ namespace AmbientMuter.Tests
             File.WriteAllText(Path.Combine(config, "h3vr.synelio.ambientmuter.cfg"), on.Replace("true", "false"));
             Game.RunExample(folder, "1", "BGMCAP_VOLUME_FILE", volume);
             Assert.Equal(("0.7", false), (File.ReadAllText(volume).Trim(), File.Exists(saved)));
-        }
-
-        private static bool SpinWaitFor(Func<bool> done)
-        {
-            return System.Threading.SpinWait.SpinUntil(() => { System.Threading.Thread.Sleep(20); return done(); }, 8000);
         }
 
         [Fact]
