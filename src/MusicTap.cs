@@ -207,15 +207,18 @@ namespace AmbientMuter
         {
             _wanted = on;
             // The thread is also started when a state file exists, so that a volume left silenced
-            // by an unclean exit is restored even when the music is off.
-            if (_thread == null || !_thread.IsAlive)
-                if (on || File.Exists(StatePath))
-                {
-                    _run = true;
-                    _thread = new Thread(ControlLoop);
-                    _thread.IsBackground = true;
-                    _thread.Start();
-                }
+            // by an unclean exit is restored even when the music is off. A thread that has
+            // decided to end (_run cleared under the lock) is waited for and replaced.
+            lock (this)
+                if (_thread == null || !_thread.IsAlive || !_run)
+                    if (on || File.Exists(StatePath))
+                    {
+                        if (_thread != null) _thread.Join();
+                        _run = true;
+                        _thread = new Thread(ControlLoop);
+                        _thread.IsBackground = true;
+                        _thread.Start();
+                    }
         }
 
         internal void Shutdown()
@@ -284,8 +287,10 @@ namespace AmbientMuter
                         {
                             if (_pid != 0) Detach(true);
                             // Once not wanted and no saved volume is left to restore, the thread
-                            // ends.
-                            if (!_haveOrig) break;
+                            // ends, unless SetWanted wanted it again meanwhile.
+                            if (!_haveOrig)
+                                lock (this)
+                                    if (!_wanted) { _run = false; break; }
                         }
                     }
                     if (_wanted && _pid != 0)
