@@ -267,7 +267,7 @@ namespace AmbientMuter
                 // Starts 100 s in the past so the first pass searches at once. TickCount
                 // differences are taken by subtraction, so they stay correct across its wrap.
                 int findAt = Environment.TickCount - 100000;
-                int giveUpAt = findAt;
+                int silenceAt = findAt;
                 while (_run)
                 {
                     int t = Environment.TickCount;
@@ -303,9 +303,9 @@ namespace AmbientMuter
                         else if (s > 0)
                         {
                             // Spotify's volume is re-checked every second, or at once after a leak.
-                            if (_resilence || t - giveUpAt >= 1000)
+                            if (_resilence || t - silenceAt >= 1000)
                             {
-                                giveUpAt = t;
+                                silenceAt = t;
                                 _resilence = false;
                                 Silence();
                             }
