@@ -696,11 +696,11 @@ namespace AmbientMuter
             double sum = 0;
             for (int i = 0; i < data.Length; i++) sum += data[i] * (double)data[i];
             float game = (float)Math.Sqrt(sum / data.Length);
-            double peak = 0;
-            for (int i = 0; i < need * 2; i++) peak += _tmp[i] * (double)_tmp[i];
+            double musicSum = 0;
+            for (int i = 0; i < need * 2; i++) musicSum += _tmp[i] * (double)_tmp[i];
             // Music RMS is scaled by the playback gain, so it is compared with the game at output
             // level.
-            float music = (float)Math.Sqrt(peak / (need * 2)) * g;
+            float music = (float)Math.Sqrt(musicSum / (need * 2)) * g;
             // The game envelope jumps to new highs, holds for GameHold, then decays with time
             // constant GameFall.
             if (game >= _gameEnv) { _gameEnv = game; _gameHeld = 0; }
