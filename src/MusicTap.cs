@@ -496,7 +496,7 @@ namespace AmbientMuter
             if (!Verbose) return;
             int exit = _exit;
             Log.LogInfo("[AmbientMuter] Spotify music: calls " + _calls + ", last "
-                + ExitNames[exit < 0 || exit >= ExitNames.Length ? 0 : exit]
+                + ExitNames[exit < 0 || exit >= ExitNames.Length ? ExitOff : exit]
                 + ", buffered " + ((float)BC_Available() / _sampleRate).ToString("0.00") + " s, held "
                 + (_frozen ? "frozen" : _wePaused ? "paused" : "no") + ", ms since sound "
                 + BC_MsSinceSound() + ", listener " + ListenerName + ", game peak " + Db(GamePeak) + ", music peak "
