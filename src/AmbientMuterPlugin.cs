@@ -199,16 +199,16 @@ namespace AmbientMuter
                 s.volume = 0f;
                 s.mute = true;
                 s.pitch = 1.0f;
-                float vanilla = s.pitch;
+                float read = s.pitch;
                 UnityEngine.Object.Destroy(probe);
 
-                if (vanilla <= 0f) return;
+                if (read <= 0f) return;
 
                 // If each patch layer multiplies pitch by the scale, the read value is scale^n, so
                 // n = ln(read)/ln(scale). With scale 0.5 and a read of 0.25, n = -1.386/-0.693 =
                 // 2.
                 float expectedOnce    = Mathf.Log(scale);
-                float observedChange  = Mathf.Log(vanilla);
+                float observedChange  = Mathf.Log(read);
                 // Guards the division when the scale is so close to 1 that its log is near zero.
                 if (Mathf.Abs(expectedOnce) < 0.0001f) return;
 
