@@ -447,7 +447,7 @@ namespace AmbientMuter
         {
             // Redirects the target's fixedDeltaTime reads to the unscaled value, so its timer runs
             // at real speed in slow motion.
-            var fixedUnscaledTime = typeof(Time).GetProperty("fixedUnscaledDeltaTime").GetGetMethod();
+            var fixedUnscaledDeltaTime = typeof(Time).GetProperty("fixedUnscaledDeltaTime").GetGetMethod();
             var list = new System.Collections.Generic.List<CodeInstruction>(instructions);
 
             for (int i = 0; i < list.Count; i++)
@@ -461,7 +461,7 @@ namespace AmbientMuter
                         target.DeclaringType == typeof(Time) &&
                         target.Name == "get_fixedDeltaTime")
                     {
-                        list[i].operand = fixedUnscaledTime;
+                        list[i].operand = fixedUnscaledDeltaTime;
                     }
                 }
             }
