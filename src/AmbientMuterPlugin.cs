@@ -439,7 +439,7 @@ namespace AmbientMuter
     {
         static System.Reflection.MethodBase TargetMethod()
         {
-            return AccessTools.Method("MagBoop.MagTriggerScript:Update", null, null);
+            return AccessTools.Method("MagBoop.MagTriggerScript:Update");
         }
 
         [HarmonyTranspiler]
